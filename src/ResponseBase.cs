@@ -498,10 +498,10 @@ namespace MohicanCommon
 					return AuthResponse.Auth_Bad;
 				}
 				// Search for auth file
-				TextReader m_TextReader;
+				TextReader AuthFileReader;
 				try
 				{
-					m_TextReader = new StreamReader(FileName.Substring(0, Pos) + "/!Auth.conf");
+					AuthFileReader = new StreamReader(FileName.Substring(0, Pos) + "/!Auth.conf");
 				}
 				catch
 				{
@@ -520,15 +520,15 @@ namespace MohicanCommon
 						XmlReaderSettings settings = new XmlReaderSettings();
 						settings.DtdProcessing = DtdProcessing.Prohibit;
 						settings.XmlResolver = null;
-						XmlReader xmlReader = XmlReader.Create(m_TextReader, settings);
+						XmlReader xmlReader = XmlReader.Create(AuthFileReader, settings);
 						UserList = (ArrayOfUsers)sr.Deserialize(xmlReader);
 					}
 					catch
 					{
-						m_TextReader.Close();
+						AuthFileReader.Close();
 						return AuthResponse.Auth_Bad;
 					}
-					m_TextReader.Close();
+					AuthFileReader.Close();
 
 					byte[] userAndPass = Convert.FromBase64String(ReqInfo.ParamAuthorization);
 					int j = -1;
@@ -569,7 +569,7 @@ namespace MohicanCommon
 					}
 					return AuthResponse.Auth_Allowed;
 				}
-				m_TextReader.Close();
+				AuthFileReader.Close();
 				return AuthResponse.Auth_Needed;
 			}
 			catch
