@@ -125,8 +125,7 @@ namespace MohicanCommon
 			{
 				while(DataTransferred < TotalLength)
 				{
-					TimeSpan TSTmp = DateTime.Now.Subtract(DTStart); 
-					if(TSTmp.TotalMilliseconds > ConfigInformation.SendTimeOutInMilliSeconds)
+					if(DateTime.Now.Subtract(DTStart).TotalMilliseconds > ConfigInformation.SendTimeOutInMilliSeconds)
 					{
 						return SendRetVal.TimeOutExceeded;
 					}
